@@ -173,7 +173,7 @@ namespace uninstall
             catch { }
             // Every running PowerPoint instance needs its own confirmation; cancelling any one
             // exits without uninstalling.
-            foreach (System.Diagnostics.Process superProcess in System.Diagnostics.Process.GetProcesses())
+            foreach (System.Diagnostics.Process superProcess in System.Diagnostics.Process.GetProcessesByName("POWERPNT"))
             {
                 if (superProcess.ProcessName == "POWERPNT")
                 {
