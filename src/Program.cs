@@ -76,6 +76,7 @@ namespace uninstall
                             oDN = oiKey.GetValue("DisplayName");
                             oUninstallString = oiKey.GetValue("UninstallString");
                             oReleaseType = oiKey.GetValue("ReleaseType");
+                            oiKey.Close();
 
                             bool bIgnore = false;
                             if (oReleaseType != null)
@@ -108,6 +109,11 @@ namespace uninstall
                 }
                 catch (Exception itemEx)
                 {
+                }
+                finally
+                {
+                    if (oKey != null)
+                        oKey.Close();
                 }
             }
             if (oKey != null)
