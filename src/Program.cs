@@ -65,7 +65,7 @@ namespace uninstall
                 {
                     // Each loaded user hive under HKEY_USERS is searched; hives without an
                     // Uninstall key yield null and are skipped.
-                    oKey = Registry.Users.OpenSubKey(subkey.ToString() + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall");
+                    oKey = Registry.Users.OpenSubKey(subkey + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall");
 
                     if (oKey != null)
                     {
